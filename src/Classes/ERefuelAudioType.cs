@@ -1,0 +1,13 @@
+namespace StationRefuelling.Classes
+{
+    public enum ERefuelAudioType
+    {
+        None,
+        PumpButton,
+        OpenLid,
+        CloseLid,
+        RefuelBeginning,
+        RefuelLoop,
+        RefuelEnd
+    }
+}
