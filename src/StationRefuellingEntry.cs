@@ -26,6 +26,7 @@ namespace StationRefuelling
         public void Awake()
         {
             Instance = this;
+            ActiveFuelPumpChance = Config.Bind("General", "Active Fuel Pump Chance", 50f, "The chance in percent that a gas pump gets a refuel point.");
 
             // Patches
             new GameStartedPatch().Enable();

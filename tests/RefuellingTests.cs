@@ -27,6 +27,8 @@ namespace StationRefuelling.Tests
 
         public Raid()
         {
+            Directory.CreateDirectory("BepInEx/config");
+            File.WriteAllText("BepInEx/config/com.velmetec.stationrefuelling.cfg", "Active Fuel Pump Chance = 100\n");
             GameObject chainloader = new GameObject("BepInEx_Manager");
             chainloader.AddComponent<BundleLoaderPlugin>();
             chainloader.AddComponent<StationRefuellingEntry>();
@@ -181,15 +183,28 @@ namespace StationRefuelling.Tests
             Vector3[] above = BuildMap("Customs").Select(pump => pump + new Vector3(0, 1, 0)).ToArray();
             StartRaid("Customs");
             GasPumpRefuelPoint[] spawned = Points;
+            Assert.Equal(above, spawned.Select(point => point.transform.position));
             Assert.All(spawned, point =>
             {
-                Assert.Contains(point.transform.position, above);
                 Assert.Equal(LayerMask.NameToLayer("Interactive"), point.gameObject.layer);
                 Assert.Null(point.GetComponent<MeshRenderer>());
             });
             raid.Run(() => Points.Length == 2 * spawned.Length, 5f);
             Assert.Equal(spawned.Select(point => point.transform.position).OrderBy(position => position.x + 100 * position.z),
                 Points.Except(spawned).Select(point => point.transform.position).OrderBy(position => position.x + 100 * position.z));
+        }
+
+        [Fact]
+        public void RaidStart_SpawnsRefuelPointsByTheConfiguredChance()
+        {
+            BuildMap("Shoreline");
+            StationRefuellingEntry.Instance.ActiveFuelPumpChance.Value = 0f;
+            StartRaid("Shoreline");
+            Assert.Empty(Points);
+            StationRefuellingEntry.Instance.ActiveFuelPumpChance.Value = 100f;
+            StartRaid("Shoreline");
+            Assert.Equal(3, Points.Length);
+            raid.Run(() => Points.Length == 6);
         }
 
         [Fact]

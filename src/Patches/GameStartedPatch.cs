@@ -72,7 +72,7 @@ namespace StationRefuelling.Patches
             foreach (GameObject pump in MapGasPumps)
             {
                 // Decide whether or not to spawn a refueling point at this gas pump.
-                if (UnityEngine.Random.RandomRange(0, 10) < 5)
+                if (UnityEngine.Random.RandomRange(0, 100) >= StationRefuellingEntry.Instance.ActiveFuelPumpChance.Value)
                 {
                     continue;
                 }
