@@ -37,7 +37,6 @@ namespace UnityEngine
     public class Transform : Component
     {
         internal readonly List<Transform> Children = [];
-        private Transform parentTransform;
 
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; }
@@ -45,11 +44,10 @@ namespace UnityEngine
 
         public Transform parent
         {
-            get => parentTransform;
+            get;
             set
             {
-                parentTransform?.Children.Remove(this);
-                parentTransform = value;
+                field = value;
                 value?.Children.Add(this);
             }
         }
