@@ -204,7 +204,8 @@ namespace StationRefuelling.Classes
                 source.spatialBlend = 1.0f;
                 source.rolloffMode = AudioRolloffMode.Logarithmic;
                 source.minDistance = 0.7f;
-                source.maxDistance = 1f;
+                // Past maxDistance a logarithmic rolloff stops attenuating: the sound stays at minDistance / maxDistance, 1% here.
+                source.maxDistance = 70f;
 
 
                 // Set the game object's position to the static position
