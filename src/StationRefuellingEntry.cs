@@ -39,7 +39,7 @@ namespace StationRefuelling
         {
             @event.Manager.RegisterPacket<FuelUpdatePacket>(OnFuelUpdatePacket);
             @event.Manager.RegisterPacket<SpawnGasPumpPacket>(onSpawnGasPumpPacket);
-            @event.Manager.RegisterPacket<RefuelingAudioPacket>(onSpawnGasPumpPacket);
+            @event.Manager.RegisterPacket<RefuelingAudioPacket>(onRefuelingAudioPacket);
         }
 
         private void OnFuelUpdatePacket(FuelUpdatePacket packet)
@@ -69,7 +69,7 @@ namespace StationRefuelling
             GasPumpRefuelPoint.SpawnRefuelPoint(packet.pumpPosition);
         }
 
-        private void onSpawnGasPumpPacket(RefuelingAudioPacket packet)
+        private void onRefuelingAudioPacket(RefuelingAudioPacket packet)
         {
             GasPumpRefuelPoint.StartRefuelingSounds(packet.objectPosition, packet.additionalTime);
         }
