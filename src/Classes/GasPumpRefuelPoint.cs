@@ -26,7 +26,7 @@ namespace StationRefuelling.Classes
         {
             float refillTime = 0f;
             Item itemInHands = null;
-            FuelItemClass fuelItem = ((PlayerOwner)gpo).Player.Profile.Inventory.GetPlayerItems(EPlayerItems.Equipment)
+            FuelItemClass fuelItem = gpo.Player.Profile.Inventory.GetPlayerItems(EPlayerItems.Equipment)
                 .OfType<FuelItemClass>()
                 .FirstOrDefault((FuelItemClass fuelTank) =>
                 fuelTank.ResourceHolderComponent.Value < fuelTank.ResourceHolderComponent.MaxResource);
@@ -37,7 +37,7 @@ namespace StationRefuelling.Classes
             refillTime += fuelItem.ResourceHolderComponent.MaxResource - fuelItem.ResourceHolderComponent.Value;
             if (itemInHands == null)
             {
-                itemInHands = ((PlayerOwner)gpo).Player.HandsController.Item;
+                itemInHands = gpo.Player.HandsController.Item;
             }
             StartRefillCanister(gpo, fuelItem, itemInHands, (refillTime / 2f));
 
@@ -49,19 +49,19 @@ namespace StationRefuelling.Classes
 
             RefuelingAudioPacket packet = new RefuelingAudioPacket
             {
-                objectPosition = ((PlayerOwner)gpo).Player.Position,
+                objectPosition = gpo.Player.Position,
                 additionalTime = refillTime
             };
             if (FikaBackendUtils.IsClient)
             {
                 Singleton<FikaClient>.Instance.SendData(ref packet, DeliveryMethod.ReliableUnordered);
-                StartRefuelingSounds(((PlayerOwner)gpo).Player.Position, refillTime);
+                StartRefuelingSounds(gpo.Player.Position, refillTime);
             }
 
             if (FikaBackendUtils.IsServer)
             {
                 Singleton<FikaServer>.Instance.SendDataToAll(ref packet, DeliveryMethod.ReliableUnordered);
-                StartRefuelingSounds(((PlayerOwner)gpo).Player.Position, refillTime);
+                StartRefuelingSounds(gpo.Player.Position, refillTime);
             }
             
             StaticManager.Instance.WaitSeconds(1f, () =>
@@ -69,7 +69,7 @@ namespace StationRefuelling.Classes
                         gpo.GetComponent<GamePlayerOwner>().ShowObjectivesPanel("Re-Fuelling Gas Tank {0:F1}", refillTime + 5f);
                         StaticManager.Instance.WaitSeconds(refillTime + 1f, () =>
                         {
-                            CoopPlayer player = ((PlayerOwner)gpo).Player as CoopPlayer;
+                            CoopPlayer player = gpo.Player as CoopPlayer;
                             FuelUpdatePacket packetFuel = new FuelUpdatePacket
                             {
                                 PlayerID = player.NetId,
@@ -223,13 +223,13 @@ namespace StationRefuelling.Classes
 
         internal void FreezePlayerForRefueling(GamePlayerOwner gpo)
         {
-            ((PlayerOwner)gpo).Player.SetEmptyHands(null);
+            gpo.Player.SetEmptyHands(null);
             GamePlayerOwner.SetIgnoreInput(value: true);
         }
 
         internal void UnfreezePlayerFromRefueling(GamePlayerOwner gpo, Item itemInHandsPreviously)
         {
-            ((PlayerOwner)gpo).Player.SetInHands(itemInHandsPreviously);
+            gpo.Player.SetInHands(itemInHandsPreviously);
             GamePlayerOwner.SetIgnoreInput(value: false);
         }
     }
