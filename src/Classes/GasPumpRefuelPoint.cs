@@ -24,8 +24,6 @@ namespace StationRefuelling.Classes
 
         public void RefillGasCanister(GamePlayerOwner gpo)
         {
-            float refillTime = 0f;
-            Item itemInHands = null;
             FuelItemClass fuelItem = gpo.Player.Profile.Inventory.GetPlayerItems(EPlayerItems.Equipment)
                 .OfType<FuelItemClass>()
                 .FirstOrDefault((FuelItemClass fuelTank) =>
@@ -34,12 +32,9 @@ namespace StationRefuelling.Classes
             {
                 return;
             }
-            refillTime += fuelItem.ResourceHolderComponent.MaxResource - fuelItem.ResourceHolderComponent.Value;
-            if (itemInHands == null)
-            {
-                itemInHands = gpo.Player.HandsController.Item;
-            }
-            StartRefillCanister(gpo, fuelItem, itemInHands, (refillTime / 2f));
+            float refillTime = fuelItem.ResourceHolderComponent.MaxResource - fuelItem.ResourceHolderComponent.Value;
+            Item itemInHands = gpo.Player.HandsController.Item;
+            StartRefillCanister(gpo, fuelItem, itemInHands, refillTime / 2f);
 
         }
 
