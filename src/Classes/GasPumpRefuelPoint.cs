@@ -119,7 +119,7 @@ namespace StationRefuelling.Classes
             });
         }
 
-        internal static void UpdateFuelToAllClients(CoopPlayer p, string fuelItemID, int FuelAmount)
+        internal static void UpdateFuelToAllClients(CoopPlayer p, string fuelItemID, int fuelAmount)
         {
             if (p == null || fuelItemID == null)
             {
