@@ -61,7 +61,7 @@ namespace StationRefuelling.Classes
             
             StaticManager.Instance.WaitSeconds(1f, () =>
             {
-                        gpo.GetComponent<GamePlayerOwner>().ShowObjectivesPanel("Re-Fuelling Gas Tank {0:F1}", refillTime + 5f);
+                        gpo.ShowObjectivesPanel("Re-Fuelling Gas Tank {0:F1}", refillTime + 5f);
                         StaticManager.Instance.WaitSeconds(refillTime + 1f, () =>
                         {
                             CoopPlayer player = gpo.Player as CoopPlayer;
